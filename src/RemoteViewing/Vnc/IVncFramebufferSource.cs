@@ -1,0 +1,8 @@
+namespace RemoteViewing.Vnc
+{
+	public interface IVncFramebufferSource
+	{
+		int ScaledownFactor { get; set; }
+		VncFramebuffer Capture();
+	}
+}
