@@ -6,4 +6,8 @@ using System.Security.Cryptography;
 namespace RemoteViewing.Vnc
 {
 	public delegate char[] PasswordRequiredCallback(VncClient client);
+
+	public class VncClient
+	{
+	}
 }

@@ -21,7 +21,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using mimevel.WebSocketStream;
 
 namespace mimevel.Fernwartung
 {
@@ -347,7 +346,7 @@ namespace mimevel.Fernwartung
             }).ConfigureAwait(false);
 
             // Negotiate the connection type
-            var negotiateResponse = await proto.SendControlMessage(SubMessageType.ProtocolNegotiate1, connectionID, new byte[] { 33, 34 });
+            var negotiateResponse = await proto.SendControlMessage(SubMessageType.NegotiateConnectionTypes, connectionID, new byte[] { 33, 34 });
             SubMessageType connectionType = SubMessageType.None;
             foreach (var negotiateResponseByte in negotiateResponse) {
                 connectionType = (SubMessageType)negotiateResponseByte;
@@ -456,10 +455,10 @@ namespace mimevel.Fernwartung
         private void UpdateSelf(string version)
         {
             using (TempFileCollection tfc = new TempFileCollection()) {
-                var downloaded = tfc.AddExtension("update", true);
+                var downloaded = tfc.AddExtension("update.exe", true);
                 CreateWebClient().DownloadFile("https://downloads.example/update/fernwartung.exe#" + version.Trim(), downloaded);
                 Close();
-                Process.Start(downloaded + " /update:" + Assembly.GetEntryAssembly().Location);
+                Process.Start(downloaded, "\"/update:" + Assembly.GetEntryAssembly().Location + "\"");
             }
         }
 

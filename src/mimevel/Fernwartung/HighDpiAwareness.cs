@@ -37,9 +37,8 @@ namespace mimevel.Fernwartung
 				Windows7Interop.SetProcessDPIAware();
 			}
 
-			// "DpiAwareness" does not exist for .NET Framework v3.0 and before!
-			ConfigurationManager.AppSettings.Set("DpiAwareness", "PerMonitorV2");  // for .NET Framework v4.6 or newer
-			ConfigurationManager.AppSettings.Set("EnableWindowsFormsHighDpiAutoResizing", "true");  // for .NET Framework v4.7 or newer
+			// "DpiAwareness" and "EnableWindowsFormsHighDpiAutoResizing" stand in App.config:
+			// ConfigurationManager.AppSettings is read-only at run time, Set throws
 		}
 
 		/// <summary>

@@ -42,6 +42,7 @@ namespace mimevel.Fernwartung
 
 		// Cross-platform compatibility
 		NegotiateConnectionTypes		= 55,
+		ProtocolReject					= 56,
 	}
 	public class Protocol
 	{
