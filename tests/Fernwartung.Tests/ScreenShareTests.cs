@@ -53,6 +53,7 @@ namespace Fernwartung.Tests
 				Assert.Equal(SubMessageType.ServerRequestsNewVNCNetConnection, request.SubType);
 				Assert.Equal("Benutzer: kunde", Encoding.UTF8.GetString(request.Payload));
 				await relay.Answer(request, Encoding.UTF8.GetBytes("OK:"));
+				Assert.Same(client, await Task.WhenAny(client, Task.Delay(10000)));
 				await client;
 
 				// the agent's viewer behind the relay, RFB 3.8
@@ -145,7 +146,9 @@ namespace Fernwartung.Tests
 				Assert.Equal(new[] { size.Width - 2, 0, 2, 3 }, new[] { BE16(update, 4), BE16(update, 6), BE16(update, 8), BE16(update, 10) });
 				Assert.Equal(Enumerable.Repeat(new byte[] { 0xFF, 0xE0 }, 6).SelectMany(x => x), await viewer.Read(2 * 6)); // yellow, 31 << 11 | 63 << 5
 
-				// an incremental request waits for the screen to change
+				// a non-incremental request is answered at once, an incremental one when the screen changes
+				viewer.Write(UpdateRequest(false, 0, 0, 1, 1));
+				Assert.Equal(new byte[] { 0, 0, 0, 1, 0, 0, 0, 0, 0, 1, 0, 1, 0, 0, 0, 0, 0xFF, 0xE0 }, await viewer.Read(18));
 				viewer.Write(UpdateRequest(true, 0, 0, 1, 1));
 				await Task.Delay(500);
 				Assert.False(viewer.DataAvailable);

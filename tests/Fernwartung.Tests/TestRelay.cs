@@ -46,7 +46,10 @@ namespace Fernwartung.Tests
 			{
 				if (offset == chunk.Length)
 				{
-					chunk = await nextChunk();
+					var next = nextChunk();
+					if (await Task.WhenAny(next, Task.Delay(10000)) != next)
+						throw new TimeoutException();
+					chunk = await next;
 					offset = 0;
 				}
 				int n = Math.Min(count - done, chunk.Length - offset);
