@@ -53,8 +53,7 @@ namespace Fernwartung.Tests
 				Assert.Equal(SubMessageType.ServerRequestsNewVNCNetConnection, request.SubType);
 				Assert.Equal("Benutzer: kunde", Encoding.UTF8.GetString(request.Payload));
 				await relay.Answer(request, Encoding.UTF8.GetBytes("OK:"));
-				Assert.Same(client, await Task.WhenAny(client, Task.Delay(10000)));
-				await client;
+				await TestRelay.Within(client);
 
 				// the agent's viewer behind the relay, RFB 3.8
 				Assert.Equal("RFB 003.008\n", Encoding.ASCII.GetString(await relay.ReadChannel(12)));

@@ -175,6 +175,15 @@ namespace Fernwartung.Tests
 			return Send(MessageType.RemoteChannelData, SubMessageType.None, 0, data);
 		}
 
+		/// <summary>
+		/// Fails the test when the task has not ended in 10 s, instead of hanging
+		/// </summary>
+		public static async Task Within(Task task)
+		{
+			Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));
+			await task;
+		}
+
 		public void Dispose()
 		{
 			listener.Stop();

@@ -347,7 +347,8 @@ namespace mimevel.Fernwartung
 		{
 			Trace("Protocol.Close()");
 			await protocol.SendControlMessage(SubMessageType.CloseConnection, this.connectionID, (byte[])null);
-			packets = null; // fail future blocking reads
+			lock (packets)
+				packets.CompleteAdding(); // fail waiting and future blocking reads
 		}
 
 		private ArraySegment<byte> partiallyReadPacket = emptyByteArraySegment;
@@ -410,11 +411,10 @@ namespace mimevel.Fernwartung
 
 		internal void AddReadData(byte[] data)
 		{
-			if (packets == null)
-				return;
 			lock (packets)
 			{
-				packets.Add(data);
+				if (!packets.IsAddingCompleted)
+					packets.Add(data);
 			}
 		}
 	}
