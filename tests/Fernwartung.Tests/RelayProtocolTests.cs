@@ -45,7 +45,7 @@ namespace Fernwartung.Tests
 				foreach (var request in new[] { await relay.Receive(), firstRequest })
 					await relay.Answer(request, Encoding.UTF8.GetBytes("answer to " + Encoding.UTF8.GetString(request.Payload)));
 				await TestRelay.Within(Task.WhenAll(first, second));
-				Assert.Equal(new[] { "answer to first", "answer to second" }, new[] { first.Result, second.Result });
+				Assert.Equal(new[] { "answer to first", "answer to second" }, new[] { await first, await second });
 			}
 		}
 
@@ -69,7 +69,7 @@ namespace Fernwartung.Tests
 					return received;
 				});
 				await TestRelay.Within(read);
-				Assert.Equal(payload, read.Result);
+				Assert.Equal(payload, await read);
 
 				// disconnect: Close sends CloseConnection; once answered, a waiting read and later reads fail
 				var waitingRead = Task.Run(() => channel.Read(buffer, buffer.Length));
