@@ -86,7 +86,7 @@ namespace Fernwartung.Tests
 		{
 			readonly TcpClient client = new TcpClient();
 			readonly NetworkStream stream;
-			public readonly ByteReader Reader;
+			readonly ByteReader reader;
 
 			public TcpViewer()
 			{
@@ -96,7 +96,7 @@ namespace Fernwartung.Tests
 				new RemoteVncNetServerSession().Connect(listener.AcceptTcpClient().GetStream(), true);
 				listener.Stop();
 				stream = client.GetStream();
-				Reader = new ByteReader(async () => {
+				reader = new ByteReader(async () => {
 					var buffer = new byte[65536];
 					int read = await stream.ReadAsync(buffer, 0, buffer.Length);
 					if (read == 0)
@@ -106,7 +106,7 @@ namespace Fernwartung.Tests
 			}
 
 			public bool DataAvailable => stream.DataAvailable;
-			public Task<byte[]> Read(int count) => Reader.Read(count);
+			public Task<byte[]> Read(int count) => reader.Read(count);
 			public void Write(params byte[] data) => stream.Write(data, 0, data.Length);
 
 			/// <summary>

@@ -47,8 +47,7 @@ namespace Fernwartung.Tests
 				if (offset == chunk.Length)
 				{
 					var next = nextChunk();
-					if (await Task.WhenAny(next, Task.Delay(10000)) != next)
-						throw new TimeoutException();
+					await TestRelay.Within(next);
 					chunk = await next;
 					offset = 0;
 				}
