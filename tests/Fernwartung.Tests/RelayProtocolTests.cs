@@ -27,6 +27,11 @@ namespace Fernwartung.Tests
 		{
 			using (var relay = await TestRelay.Start())
 			{
+				// a reply text longer than one receive buffer, with characters split across its end
+				var text = string.Concat(Enumerable.Repeat("Verbindung für Kunde ", 300));
+				await relay.SendText(text);
+				Assert.Equal(text, await relay.Client.ReceiveString());
+
 				var handled = SubMessageType.Unspecified;
 				var proto = StartProtocol(relay, (sender, msg) => { handled = msg.subMessageType; return Tools.ToBytes("OK"); });
 
@@ -46,6 +51,12 @@ namespace Fernwartung.Tests
 					await relay.Answer(request, Encoding.UTF8.GetBytes("answer to " + Encoding.UTF8.GetString(request.Payload)));
 				await TestRelay.Within(Task.WhenAll(first, second));
 				Assert.Equal(new[] { "answer to first", "answer to second" }, new[] { await first, await second });
+
+				// an empty answer is delivered too
+				var empty = proto.SendControlMessage(SubMessageType.CloseConnection, TestRelay.ConnectionID, (byte[])null);
+				await relay.Answer(await relay.Receive(), new byte[0]);
+				await TestRelay.Within(empty);
+				Assert.Empty(await empty);
 			}
 		}
 
@@ -79,6 +90,34 @@ namespace Fernwartung.Tests
 				await relay.Answer(close, Tools.ToBytes("OK"));
 				await Assert.ThrowsAsync<IOException>(() => TestRelay.Within(waitingRead));
 				Assert.Throws<IOException>(() => channel.Read(buffer, buffer.Length));
+			}
+		}
+
+		[Fact]
+		public async Task AfterTheRelayHangsUpRequestsFailAndCloseEndsReads()
+		{
+			using (var relay = await TestRelay.Start())
+			{
+				var proto = new Protocol(relay.Client);
+				var pump = Task.Run(() => proto.RunMessagePump());
+				var channel = proto.CreateChannel(TestRelay.ConnectionID);
+				var buffer = new byte[16];
+				var waitingRead = Task.Run(() => channel.Read(buffer, buffer.Length));
+
+				// the relay drops the connection; its side is closed twice after that
+				relay.Socket.Abort();
+				var finished = new TaskCompletionSource<object>();
+				var relaySide = WebSocketEx.Wrap(relay.Socket, finished, "relay");
+				relaySide.Close(WebSocketCloseStatus.NormalClosure, "");
+				relaySide.Close(WebSocketCloseStatus.NormalClosure, "");
+				Assert.True(finished.Task.IsCompleted);
+
+				await Task.WhenAny(pump, Task.Delay(10000));
+				Assert.NotEqual(WebSocketState.Open, relay.Client.ConnectionState);
+				await Assert.ThrowsAsync<WebSocketException>(() => TestRelay.Within(
+					proto.SendControlMessage(SubMessageType.GetServerClipboard, TestRelay.ConnectionID, "clipboard")));
+				channel.Close();
+				await Assert.ThrowsAsync<IOException>(() => TestRelay.Within(waitingRead));
 			}
 		}
 	}

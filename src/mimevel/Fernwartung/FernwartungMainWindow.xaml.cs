@@ -90,7 +90,7 @@ namespace mimevel.Fernwartung
         public FernwartungMainWindow()
         {
             try {
-                string uncompressed;
+                string uncompressed = "";
                 while (true) try {
                         var request = CreateHttpWebRequest("https://remote-assistance.example/api/v1/agents/all#1");
                         var response = request.GetResponse();
@@ -104,7 +104,7 @@ namespace mimevel.Fernwartung
                             if (dlg.ShowDialog() == true)
                                 ClientWebSocketEx.SetProxyCredentials(dlg.Credentials);
                             else
-                                return;
+                                break;
                         }
                         else {
                             MessageBox.Show(this, e.Message);
@@ -132,10 +132,13 @@ namespace mimevel.Fernwartung
                 UpdateAgentAvailability();
             }
             catch (Exception e) {
-                MessageBox.Show("Fehler bei der Intialisierung", e.Message);
+                MessageBox.Show(e.Message, "Fehler bei der Intialisierung");
             }
             timer.Interval = new TimeSpan(0, 0, 5);
-            timer.Tick += (s, e) => UpdateAgentAvailability();
+            timer.Tick += (s, e) => {
+                try { UpdateAgentAvailability(); }
+                catch (WebException) { } // network not reachable: the next tick tries again
+            };
             timer.Start();
 
             InitializeComponent();
@@ -243,6 +246,7 @@ namespace mimevel.Fernwartung
 
                 Microsoft.Win32.RegistryKey hkcuSoftwareFernwartung = Registry.CurrentUser.CreateSubKey(@"Software\mimevel\Fernwartung");
                 var lastUID = (string)hkcuSoftwareFernwartung?.GetValue("");
+                hkcuSoftwareFernwartung?.Dispose();
                 activeConnection = await Connect(userID, "Kunden-UID: " + lastUID + "\r\n\r\nBenutzer: " + Environment.UserDomainName + "\\" + Environment.UserName +
                                                          "\r\nVon Computer:" + Environment.GetEnvironmentVariable("COMPUTERNAME"));
 
@@ -251,6 +255,8 @@ namespace mimevel.Fernwartung
                     mbIsConnected = true;
                     FernwartungStartStop.Content = "Disconnect";
                 }
+                else
+                    FernwartungStartStop.Content = "Connect";
                 FernwartungStartStop.IsEnabled = true;
             }
             catch (Exception e) {
@@ -438,8 +444,8 @@ namespace mimevel.Fernwartung
         {
             try {
                 var latestVersion = CreateWebClient().DownloadString("https://downloads.example/update/fernwartung3.version.txt");
-                var currentVersion = MyVersion.version.ToString();
-                if (latestVersion.CompareTo(currentVersion) > 0) {
+                var currentVersion = MyVersion.version;
+                if (new Version(latestVersion.Trim()).CompareTo(currentVersion) > 0) {
                     if (MessageBox.Show(this, "Es ist eine neue Version verfügbar.\r\nWollen Sie updaten", "Update", MessageBoxButton.OKCancel,
                             MessageBoxImage.Question) == MessageBoxResult.OK)
                         UpdateSelf(latestVersion);

@@ -16,7 +16,7 @@ namespace mimevel.Fernwartung
 		internal static void Enable()
 		{
 			// Detect operating system version
-			if ((Environment.OSVersion.Version.Major >= 6) && (Environment.OSVersion.Version.Minor >= 2))
+			if (Environment.OSVersion.Version >= new Version(6, 2))
 			{ // Windows 8 or newer
 				try
 				{

@@ -125,7 +125,7 @@ namespace mimevel.Fernwartung
 				pendingControlMessages.Add(controlMessage);
 			}
 			lock (lockClientSocketWrite){
-				clientSocket.SendMessageAsync(controlMessage).ConfigureAwait(true);
+				clientSocket.SendMessageAsync(controlMessage).ConfigureAwait(true).GetAwaiter().GetResult();
 			}
 			var response = await controlMessage.GetResponeAsync();
 			return response.payload;
@@ -137,7 +137,7 @@ namespace mimevel.Fernwartung
 				connectionID, data.Length, correlationId);
 			message.Add(data, data.Length);
 			lock (lockClientSocketWrite) { 
-				clientSocket.SendMessageAsync(message).ConfigureAwait(true);
+				clientSocket.SendMessageAsync(message).ConfigureAwait(true).GetAwaiter().GetResult();
 			}
 		}
 
@@ -147,7 +147,7 @@ namespace mimevel.Fernwartung
 			if(payload != null)
 				message.Add(payload, payload.Length);
 			lock (lockClientSocketWrite) {
-				clientSocket.SendMessageAsync(message).ConfigureAwait(true);
+				clientSocket.SendMessageAsync(message).ConfigureAwait(true).GetAwaiter().GetResult();
 			}
 		}
 
@@ -217,6 +217,7 @@ namespace mimevel.Fernwartung
 							controlMsg = pendingControlMessages
 									.Where(x => x.MessageInstance == msg.MessageCorrelationID)
 									.FirstOrDefault();
+							pendingControlMessages.Remove(controlMsg);
 						}
 
 						// Handle response to control message
@@ -224,12 +225,12 @@ namespace mimevel.Fernwartung
 						if (msg.PayloadSize > 0) {
 							var rcvResult = await clientSocket.ReceiveCompleteMessageAsync(
 									new ArraySegment<byte>(data)).ConfigureAwait(true);
-
-							if(controlMsg != null)
-								controlMsg.OnReceivedResponse(msg, data);
-							else
-								Trace.TraceWarning($"Received control message for unknown connectionID or without pendingControlMessages. msg.connectionID={msg.connectionID} pendingControlMessages.Count={pendingControlMessages.Count}");
 						}
+
+						if(controlMsg != null)
+							controlMsg.OnReceivedResponse(msg, data);
+						else
+							Trace.TraceWarning($"Received control message for unknown connectionID or without pendingControlMessages. msg.connectionID={msg.connectionID} pendingControlMessages.Count={pendingControlMessages.Count}");
 					}
 					else
 					if (msg.messageType == MessageType.ControlChannelData) {
@@ -258,7 +259,7 @@ namespace mimevel.Fernwartung
 			public MessageBuilder(MessageType messageType, SubMessageType subMessageType, int connectionID, int payloadSize, int correlationId = -1)
 			{
 				if (correlationId == -1)
-					MessageInstance = gnNextMessageInstanceId++;
+					MessageInstance = Interlocked.Increment(ref gnNextMessageInstanceId) - 1;
 				else
 					MessageInstance = correlationId;
 
@@ -346,7 +347,11 @@ namespace mimevel.Fernwartung
 		public async void Close()
 		{
 			Trace("Protocol.Close()");
-			await protocol.SendControlMessage(SubMessageType.CloseConnection, this.connectionID, (byte[])null);
+			try {
+				await protocol.SendControlMessage(SubMessageType.CloseConnection, this.connectionID, (byte[])null);
+			} catch (Exception) {
+				// the connection is already gone: nothing to tell the relay
+			}
 			lock (packets)
 				packets.CompleteAdding(); // fail waiting and future blocking reads
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
@@ -51,7 +52,7 @@ namespace mimevel.Fernwartung
 		{
 			socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)),
 			  WebSocketMessageType.Text,
-				true, token).ConfigureAwait(true);
+				true, token).ConfigureAwait(true).GetAwaiter().GetResult();
 		}
 		public async Task<string> ReceiveString()
 		{
@@ -60,14 +61,19 @@ namespace mimevel.Fernwartung
 		private async Task<string> ReceiveString(CancellationToken token)
 		{
 			var buffer = new byte[4096];
-			WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
-			string receivedMessage = Encoding.UTF8.GetString(buffer, 0, result.Count);
+			var message = new MemoryStream();
+			WebSocketReceiveResult result;
+			do {
+				result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+				message.Write(buffer, 0, result.Count);
+			} while (!result.EndOfMessage);
+			string receivedMessage = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
 			return receivedMessage;
 		}
 		[Conditional("DEBUG_PROTOCOL")]
 		internal void Trace(string message)
 		{
-			Trace(message);
+			System.Diagnostics.Trace.WriteLine(message);
 		}
 
 		public async Task<WebSocketReceiveResult> ReceiveCompleteMessageAsync(ArraySegment<byte> data)
@@ -124,7 +130,7 @@ namespace mimevel.Fernwartung
 			}
 
 			if(socketFinishedTcs != null)
-				socketFinishedTcs.SetResult(null);
+				socketFinishedTcs.TrySetResult(null);
 		}
 
 		internal void SendResponse(string msg)
