@@ -27,7 +27,7 @@ namespace Fernwartung.Tests
 		{
 			using (var relay = await TestRelay.Start())
 			{
-				// a reply text longer than one receive buffer, with characters split across its end
+				// a reply text longer than one receive buffer, with multi-byte characters
 				var text = string.Concat(Enumerable.Repeat("Verbindung für Kunde ", 300));
 				await relay.SendText(text);
 				Assert.Equal(text, await relay.Client.ReceiveString());
