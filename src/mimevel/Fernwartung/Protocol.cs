@@ -104,7 +104,7 @@ namespace mimevel.Fernwartung
 				semaphore.Release();
 			}
 
-			public async Task<ResponseMessage> GetResponeAsync()
+			public async Task<ResponseMessage> GetResponseAsync()
 			{
 				await semaphore.WaitAsync();
 				return responseMsg;
@@ -127,7 +127,7 @@ namespace mimevel.Fernwartung
 			lock (lockClientSocketWrite){
 				clientSocket.SendMessageAsync(controlMessage).ConfigureAwait(true).GetAwaiter().GetResult();
 			}
-			var response = await controlMessage.GetResponeAsync();
+			var response = await controlMessage.GetResponseAsync();
 			return response.payload;
 		}
 
