@@ -144,7 +144,7 @@ namespace mimevel.Fernwartung
             InitializeComponent();
             Version.Content = $"{MyVersion.version?.ToString()} ({MyVersion.buildDate})";
 
-            CollectionView view = (CollectionView)CollectionViewSource.GetDefaultView(supportAgents);
+            var view = CollectionViewSource.GetDefaultView(supportAgents);
             view.Filter = SupportAgentListFilter;
 
             SupportAgentList.Items.Clear();
@@ -317,7 +317,7 @@ namespace mimevel.Fernwartung
                 }
                 catch (WebSocketException wse) {
                     if (wse.InnerException is WebException)
-                        if (((WebException)wse.InnerException).HResult == -2146233079) {
+                        if (wse.InnerException.HResult == -2146233079) {
                             var dlg = new EnterProxyCredentials();
                             if (dlg.ShowDialog() == true)
                                 ClientWebSocketEx.SetProxyCredentials(dlg.Credentials);
@@ -389,8 +389,7 @@ namespace mimevel.Fernwartung
                     closeableConnection = connection;
                     var serverStaThread = new System.Threading.Thread(() => {
                         var session = new RemoteVncNetServerSession();
-                        var viewOnly = true;
-                        session.Connect(connection, viewOnly);
+                        session.Connect(connection, viewOnly: true);
                         Trace.WriteLine("FW: Finished: Creating new VNC.Net Connection");
                     });
                     serverStaThread.SetApartmentState(System.Threading.ApartmentState.STA);
@@ -444,8 +443,7 @@ namespace mimevel.Fernwartung
         {
             try {
                 var latestVersion = CreateWebClient().DownloadString("https://downloads.example/update/fernwartung3.version.txt");
-                var currentVersion = MyVersion.version;
-                if (new Version(latestVersion.Trim()).CompareTo(currentVersion) > 0) {
+                if (new Version(latestVersion.Trim()).CompareTo(MyVersion.version) > 0) {
                     if (MessageBox.Show(this, "Es ist eine neue Version verfügbar.\r\nWollen Sie updaten", "Update", MessageBoxButton.OKCancel,
                             MessageBoxImage.Question) == MessageBoxResult.OK)
                         UpdateSelf(latestVersion);

@@ -66,7 +66,7 @@ namespace mimevel.Fernwartung
 			public void Read(ArraySegment<byte> seg)
 			{
 				data = seg;
-				protocolVersion = (int)seg.Array[seg.Offset+0];
+				protocolVersion = seg.Array[seg.Offset+0];
 				messageType     = (MessageType)(seg.Array[seg.Offset+1]);
 				subMessageType  = (SubMessageType)(seg.Array[seg.Offset+2]);
 				// [3] reserved
@@ -203,7 +203,7 @@ namespace mimevel.Fernwartung
 					if (msg.messageType == MessageType.RemoteChannelData) {
 						// relay to correct connection
 						byte[] data = new byte[msg.PayloadSize];
-						var rcvResult = await clientSocket.ReceiveCompleteMessageAsync(new ArraySegment<byte>(data)).ConfigureAwait(true);
+						await clientSocket.ReceiveCompleteMessageAsync(new ArraySegment<byte>(data)).ConfigureAwait(true);
 						ProtocolConnection connection;
 						if (connections.TryGetValue(msg.connectionID, out connection))
 							connection.AddReadData(data);
@@ -223,7 +223,7 @@ namespace mimevel.Fernwartung
 						// Handle response to control message
 						byte[] data = new byte[msg.PayloadSize];
 						if (msg.PayloadSize > 0) {
-							var rcvResult = await clientSocket.ReceiveCompleteMessageAsync(
+							await clientSocket.ReceiveCompleteMessageAsync(
 									new ArraySegment<byte>(data)).ConfigureAwait(true);
 						}
 

@@ -67,8 +67,7 @@ namespace mimevel.Fernwartung
 				result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
 				message.Write(buffer, 0, result.Count);
 			} while (!result.EndOfMessage);
-			string receivedMessage = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-			return receivedMessage;
+			return Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
 		}
 		[Conditional("DEBUG_PROTOCOL")]
 		internal void Trace(string message)
