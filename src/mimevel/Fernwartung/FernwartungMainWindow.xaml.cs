@@ -352,7 +352,8 @@ namespace mimevel.Fernwartung
             }).ConfigureAwait(false);
 
             // Negotiate the connection type
-            var negotiateResponse = await proto.SendControlMessage(SubMessageType.NegotiateConnectionTypes, connectionID, new byte[] { 33, 34 });
+            var negotiateResponse = await proto.SendControlMessage(SubMessageType.NegotiateConnectionTypes, connectionID,
+                new byte[] { (byte)SubMessageType.ServerRequestsNewVNCConnection, (byte)SubMessageType.ServerRequestsNewVNCNetConnection });
             SubMessageType connectionType = SubMessageType.None;
             foreach (var negotiateResponseByte in negotiateResponse) {
                 connectionType = (SubMessageType)negotiateResponseByte;
