@@ -23,9 +23,9 @@ namespace mimevel.Fernwartung
 		}
 		internal static string UpdateLocalAppDataAssemblyFromResource(string resourceDllName, string nativeDllName)
 		{
-			string programDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-			string programDataPath = programDataFolder + @"\mimevel";
-			string myPath = programDataPath + @"\Fernwartung";
+			string appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+			string mimevelPath = appDataFolder + @"\mimevel";
+			string myPath = mimevelPath + @"\Fernwartung";
 			string dllPath = myPath + @"\" + nativeDllName;
 
 			var dllStream = typeof(Tools).Assembly.GetManifestResourceStream(resourceDllName);
@@ -35,7 +35,7 @@ namespace mimevel.Fernwartung
 			{
 				try
 				{
-					Directory.CreateDirectory(programDataPath);
+					Directory.CreateDirectory(mimevelPath);
 					Directory.CreateDirectory(myPath);
 					using (var fs = new FileStream(dllPath, FileMode.Create)) {
 						dllStream.Position = 0;
